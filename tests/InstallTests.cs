@@ -17,7 +17,7 @@ public class InstallTests
     static string Hash(string file)
     {   using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(file))).Replace("-", "").ToLowerInvariant(); }
     static string Served(string name)
-    {   using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(Path.Combine(Stand.Repo, "stubs/out/portal/base", name)))).Replace("-", "").ToLowerInvariant(); }
+    { return Hash(Path.Combine(Stand.Repo, "stubs/out/portal/base", name)); }
     static readonly string[] Files = { "Wow.exe", "Data/patch.MPQ", "Data/ruRU/speech-ruRU.MPQ", "Data/ruRU/locale-ruRU.MPQ" };
 
     [Fact]
