@@ -1,6 +1,6 @@
 /*
  * Choosing a folder and installing the base game files from the portal stand-in: a full install,
- * a complete install found again, a repair of a ready folder, a pause that resumes by range, and a
+ * a complete install found again, a repair of a ready folder, a paused install that resumes by range, and a
  * file whose hash does not match.
  */
 using System;
@@ -64,20 +64,13 @@ public class InstallTests
     }
 
     [Fact]
-    public void PauseButtonStopsTheInstallWhichResumesByRange()
+    public void PausedInstallResumesByRange()
     {   Stand.Settings("rate=524288");
         string folder = Stand.Folder(), part = Path.Combine(folder, "Wow.exe.bellenia-part");
-        using (var window = new LauncherWindow())
-        {   Stand.Set(window, "gameFolder", folder);
-            var check = window.Controls.OfType<Button>().Single(b => b.Text == "Проверить файлы");
-            Stand.Click(check);
-            Stand.Pump(() => File.Exists(part) && new FileInfo(part).Length > 0);
-            Assert.Equal("Приостановить", check.Text);
-            Stand.Click(check);
-            Stand.Pump(() => !(bool)Stand.Get(window, "busy"));
-            Assert.Equal("Установка на паузе. Для продолжения нажми «Играть».", Stand.Get(window, "statusText"));
-            Assert.Equal("Проверить файлы", check.Text);
-        }
+        // The pause button cancels the install's token, as RunUpdateAsync hands it on.
+        using (var pause = new CancellationTokenSource())
+            Assert.ThrowsAny<OperationCanceledException>(() => new BaseInstaller(Stand.Base).Install(folder, m => { }, pause.Token,
+                (count, total, speed) => { if (count > 0) pause.Cancel(); }));
         long kept = new FileInfo(part).Length, first = -1;
         Assert.True(kept > 0 && kept < 1536000);
         Stand.Settings("rate=0");

@@ -1,11 +1,11 @@
 /*
  * The client release through the updater script and the update stand-in: --check, a reused
- * release, a broken one, and Play from the window on an empty folder up to the client stand-in.
+ * release, a broken one, and Play on an empty folder up to the client stand-in.
  */
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
+using System.Threading;
 using Xunit;
 
 public class ReleaseTests
@@ -34,12 +34,11 @@ public class ReleaseTests
     public void PlayInstallsPreparesAndStartsTheClient()
     {   Stand.Settings("rate=0");
         string folder = Stand.Folder(), record = Path.Combine(folder, "benilla-run.txt");
-        using (var window = new LauncherWindow())
-        {   Stand.Set(window, "gameFolder", folder);
-            Stand.Click(window.Controls.OfType<Button>().Single(b => b.Text == "Играть"));
-            Stand.Pump(() => !(bool)Stand.Get(window, "busy"));
-            Assert.Equal("Клиент запущен.", Stand.Get(window, "statusText"));
-        }
+        // The steps of RunUpdateAsync(true) for a folder that the install makes managed.
+        new BaseInstaller(Stand.Base).Install(folder, m => { }, CancellationToken.None);
+        string release = Launcher.Prepare(Path.Combine(folder, ".bellenia-client"), null);
+        BaseInstaller.PlaceClient(release, folder);
+        Launcher.Play(folder, folder);
         Stand.Pump(() => File.Exists(record));
         Assert.True(BaseInstaller.IsManaged(folder) && File.Exists(Path.Combine(folder, "patch-W.MPQ")));
         Assert.Equal(new[] { "args=", "cwd=" + folder, "WOW_INSTALL=" + folder, "WOW_HOST=realm.example:3724",

@@ -18,10 +18,10 @@ public class SelfUpdateTests
     {   using (var http = SelfUpdate.Client(8, 2048)) return http.GetStringAsync("https://updates.example/downloads/launcher.txt").GetAwaiter().GetResult(); }
 
     [Fact]
-    public void NoteIsTakenOnlyWithItsSignatureAndForm()
+    public async System.Threading.Tasks.Task NoteIsTakenOnlyWithItsSignatureAndForm()
     {   string note = Note();
         Assert.Equal(new Version(1, 0, 1, 0), SelfUpdate.Parse(note).Version);
-        Assert.Equal(new Version(1, 0, 1, 0), SelfUpdate.Probe(CancellationToken.None).GetAwaiter().GetResult().Version);
+        Assert.Equal(new Version(1, 0, 1, 0), (await SelfUpdate.Probe(CancellationToken.None)).Version);
         Assert.Equal("Неверная подпись выпуска.", Assert.Throws<InvalidDataException>(() => SelfUpdate.Parse(note.Replace("1.0.1.0", "1.0.2.0"))).Message);
         Assert.Equal("Неверный формат выпуска.", Assert.Throws<InvalidDataException>(() => SelfUpdate.Parse(note.Replace("WR1", "WR2"))).Message);
     }

@@ -3,6 +3,7 @@
  * and a message pump that lets the window's async work finish on this thread.
  */
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -27,6 +28,19 @@ internal static class Stand
         Directory.CreateDirectory(folder);
         return folder;
     }
+    /// <summary>
+    /// The window's awaits go on through this context, on the test's own thread inside Pump, as
+    /// they go on through the message loop in the program.
+    /// </summary>
+    sealed class Loop : SynchronizationContext
+    {   internal readonly ConcurrentQueue<Action> Queue = new ConcurrentQueue<Action>();
+        public override void Post(SendOrPostCallback callback, object state) { Queue.Enqueue(() => callback(state)); }
+    }
+    static Loop loop;
+    internal static LauncherWindow Window()
+    {   SynchronizationContext.SetSynchronizationContext(loop = new Loop());
+        return new LauncherWindow();
+    }
     internal static object Get(object target, string name)
     { return target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target); }
     internal static void Set(object target, string name, object value)
@@ -42,6 +56,8 @@ internal static class Stand
     {   var clock = Stopwatch.StartNew();
         while (!done())
         {   Assert.True(clock.Elapsed < TimeSpan.FromMinutes(1), "Timed out.");
+            Action next;
+            while (loop != null && loop.Queue.TryDequeue(out next)) next();
             Application.DoEvents(); Thread.Sleep(10);
         }
     }

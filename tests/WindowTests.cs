@@ -12,7 +12,7 @@ public class WindowTests
 {
     [Fact]
     public void WindowHoldsItsSevenButtonsAndEnterPlays()
-    {   using (var window = new LauncherWindow())
+    {   using (var window = Stand.Window())
         {   var buttons = window.Controls.OfType<Button>().ToArray();
             Assert.Equal(new[] { "Выбрать…", "Играть", "Проверить файлы", "Создать ярлык", "Сайт BelleNia", "Свернуть", "Закрыть" },
                 buttons.Select(b => b.Text).ToArray());
@@ -26,12 +26,12 @@ public class WindowTests
         File.WriteAllText(Path.Combine(ready, "Wow.exe"), "");
         Directory.CreateDirectory(Path.Combine(ready, "Data"));
         File.WriteAllText(Path.Combine(refused, "notes.txt"), "");
-        Directory.CreateDirectory(global::Launcher.Home);
-        string setting = Path.Combine(global::Launcher.Home, "game-directory.txt");
+        Directory.CreateDirectory(Launcher.Home);
+        string setting = Path.Combine(Launcher.Home, "game-directory.txt");
         File.WriteAllText(setting, ready + "\r\n");
-        using (var window = new LauncherWindow()) Assert.Equal(ready, Stand.Get(window, "folderText"));
+        using (var window = Stand.Window()) Assert.Equal(ready, Stand.Get(window, "folderText"));
         File.WriteAllText(setting, refused);
-        using (var window = new LauncherWindow()) Assert.Equal("Выберите папку для игры", Stand.Get(window, "folderText"));
+        using (var window = Stand.Window()) Assert.Equal("Выберите папку для игры", Stand.Get(window, "folderText"));
         File.Delete(setting);
     }
 
@@ -41,7 +41,7 @@ public class WindowTests
     [InlineData("realm=malformed", null, "Статус недоступен")]
     public void RealmStatusFollowsThePortal(string setting, bool? online, string text)
     {   Stand.Settings(setting);
-        using (var window = new LauncherWindow())
+        using (var window = Stand.Window())
         {   Stand.Pump((Task)Stand.Call(window, "PollRealm"));
             Assert.Equal(online, Stand.Get(window, "online"));
             Assert.Equal(text, Stand.Get(window, "realmText"));
