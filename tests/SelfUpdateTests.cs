@@ -19,7 +19,8 @@ public class SelfUpdateTests
 
     [Fact]
     public async System.Threading.Tasks.Task NoteIsTakenOnlyWithItsSignatureAndForm()
-    {   string note = Note();
+    {   Stand.Settings("rate=0");
+        string note = Note();
         Assert.Equal(new Version(1, 0, 1, 0), SelfUpdate.Parse(note).Version);
         Assert.Equal(new Version(1, 0, 1, 0), (await SelfUpdate.Probe(CancellationToken.None)).Version);
         Assert.Equal("Неверная подпись выпуска.", Assert.Throws<InvalidDataException>(() => SelfUpdate.Parse(note.Replace("1.0.1.0", "1.0.2.0"))).Message);
@@ -28,7 +29,8 @@ public class SelfUpdateTests
 
     [Fact]
     public void ReplaceRefusesWrongHashOrVersion()
-    {   string folder = Stand.Folder(), exe = Path.Combine(folder, "BelleNia.exe");
+    {   Stand.Settings("rate=0");
+        string folder = Stand.Folder(), exe = Path.Combine(folder, "BelleNia.exe");
         byte[] current = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BelleNia.exe"));
         File.WriteAllBytes(exe, current);
         var note = SelfUpdate.Parse(Note());
@@ -44,9 +46,11 @@ public class SelfUpdateTests
 
     [Fact]
     public void ShownWindowInstallsTheNewerBuildAndRestarts()
-    {   string folder = Stand.Folder(), exe = Path.Combine(folder, "BelleNia.exe");
+    {   Stand.Settings("rate=0");
+        string folder = Stand.Folder(), exe = Path.Combine(folder, "BelleNia.exe");
         File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BelleNia.exe"), exe);
-        var start = new ProcessStartInfo("mono", "BelleNia.exe") { UseShellExecute = false, WorkingDirectory = folder };
+        // A display of its own keeps the launcher's X connection apart from this runner's.
+        var start = new ProcessStartInfo("xvfb-run", "-a mono BelleNia.exe") { UseShellExecute = false, WorkingDirectory = folder };
         start.EnvironmentVariables["XDG_DATA_HOME"] = folder;
         using (Process.Start(start))
         try { Stand.Pump(() => File.Exists(exe + ".bellenia-previous") && !File.Exists(exe + ".update.lock")); }
