@@ -9,7 +9,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
-using System.Windows.Forms;
 using Xunit;
 
 public class InstallTests

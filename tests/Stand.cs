@@ -43,12 +43,8 @@ internal static class Stand
     }
     internal static object Get(object target, string name)
     { return target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target); }
-    internal static void Set(object target, string name, object value)
-    { target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value); }
     internal static object Call(object target, string name, params object[] args)
     { return target.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args); }
-    internal static void Click(Control button)
-    { typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(button, new object[] { EventArgs.Empty }); }
     /// <summary>
     /// Runs the window's messages until the condition holds, for at most a minute.
     /// </summary>
