@@ -5,7 +5,11 @@
 param([Parameter(Mandatory = $true)][string]$CacheDirectory, [switch]$PrepareOnly, [switch]$LauncherProtocol)
 $ErrorActionPreference = 'Stop'
 $Root = 'https://updates.example/downloads/'
-function Report([string]$line) { if ($LauncherProtocol) { [Console]::Out.WriteLine('WR:' + $line) } }
+# Launcher.Prepare reads both streams as UTF-8, whatever code page the console has, so a release
+# path or message in Cyrillic reaches it unchanged.
+$Out = [IO.StreamWriter]::new([Console]::OpenStandardOutput(), [Text.UTF8Encoding]::new($false)); $Out.AutoFlush = $true
+$Err = [IO.StreamWriter]::new([Console]::OpenStandardError(), [Text.UTF8Encoding]::new($false)); $Err.AutoFlush = $true
+function Report([string]$line) { if ($LauncherProtocol) { $Out.WriteLine('WR:' + $line) } }
 function Hash([string]$path) { (Get-FileHash -LiteralPath $path -Algorithm SHA256).Hash.ToLowerInvariant() }
 try
 {   Add-Type -AssemblyName System.Net.Http
@@ -51,4 +55,4 @@ try
     }
     Report ('ready:' + $folder)
 }
-catch { [Console]::Error.WriteLine($_.Exception.Message); exit 1 }
+catch { $Err.WriteLine($_.Exception.Message); exit 1 }
