@@ -7,8 +7,8 @@ $ErrorActionPreference = 'Stop'
 $Root = 'https://updates.example/downloads/'
 # Launcher.Prepare reads both streams as UTF-8, whatever code page the console has, so a release
 # path or message in Cyrillic reaches it unchanged.
-$Out = [IO.StreamWriter]::new([Console]::OpenStandardOutput(), [Text.UTF8Encoding]::new($false)); $Out.AutoFlush = $true
-$Err = [IO.StreamWriter]::new([Console]::OpenStandardError(), [Text.UTF8Encoding]::new($false)); $Err.AutoFlush = $true
+$Out = New-Object IO.StreamWriter ([Console]::OpenStandardOutput()), (New-Object Text.UTF8Encoding $false); $Out.AutoFlush = $true
+$Err = New-Object IO.StreamWriter ([Console]::OpenStandardError()), (New-Object Text.UTF8Encoding $false); $Err.AutoFlush = $true
 function Report([string]$line) { if ($LauncherProtocol) { $Out.WriteLine('WR:' + $line) } }
 function Hash([string]$path) { (Get-FileHash -LiteralPath $path -Algorithm SHA256).Hash.ToLowerInvariant() }
 try
