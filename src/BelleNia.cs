@@ -56,7 +56,7 @@ sealed class SkinButton : Button
         // offset by (2,2).
         if (down && Enabled) r.Inflate(-2, -2);
         g.DrawImage(Sheet, r, src, GraphicsUnit.Pixel);
-        if (pause) System.Windows.Forms.TextRenderer.DrawText(g, Text, Font, r, Color.Wheat, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+        if (pause) TextRenderer.DrawText(g, Text, Font, r, Color.Wheat, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         // When Normal equals Over, the sheet cannot show hover, so a warm translucent tint marks
         // it instead.
         if (!Enabled) using (var brush = new SolidBrush(Color.FromArgb(115, 13, 9, 7))) g.FillRectangle(brush, ClientRectangle);
@@ -97,16 +97,16 @@ internal sealed class SelfUpdate
                 "Неверная подпись выпуска.");
         }
         // Fields are read only after the signature has matched.
-        var i = new SelfUpdate { Version = new Version(m.Groups["v"].Value),
+        var item = new SelfUpdate { Version = new Version(m.Groups["v"].Value),
             Length = int.Parse(m.Groups["n"].Value), Hash = m.Groups["h"].Value };
         // A note announcing more than 33554432 bytes is rejected, even if it is signed.
-        if (i.Length > 33554432) throw new InvalidDataException("Неверный размер.");
-        return i;
+        if (item.Length > 33554432) throw new InvalidDataException("Неверный размер.");
+        return item;
     }
     internal static async Task<SelfUpdate> Probe(CancellationToken stop)
     {
         using (HttpClient c = Client(8, 2048))
-        using (var r = await c.GetAsync(Root + "launcher.txt", stop)) { r.EnsureSuccessStatusCode(); SelfUpdate i = Parse(await r.Content.ReadAsStringAsync()); return i.Version > Assembly.GetExecutingAssembly().GetName().Version ? i : null; }
+        using (var r = await c.GetAsync(Root + "launcher.txt", stop)) { r.EnsureSuccessStatusCode(); SelfUpdate item = Parse(await r.Content.ReadAsStringAsync()); return item.Version > Assembly.GetExecutingAssembly().GetName().Version ? item : null; }
     }
     internal static async Task Install(SelfUpdate item, CancellationToken stop)
     {

@@ -366,7 +366,7 @@ internal sealed class LauncherWindow : Form
         // Uses the working area of the screen under the cursor. For example, 1024×768 gives
         // min(1000/1246, 744/716) ≈ 0.803, and the window opens at about 80% size.
         var area = Screen.FromPoint(Cursor.Position).WorkingArea;
-        scale = Math.Min(1.0, Math.Min((area.Width - 24) / 1246.0, (area.Height - 24) / 716.0));
+        scale = Math.Min(1.0, Math.Min((area.Width - 24.0) / W, (area.Height - 24.0) / H));
         ClientSize = Box(17, 51, W, H).Size;
         using (var icon = Launcher.Resource("Icon")) Icon = new Icon(icon, 32, 32);
         scene = LoadImage("Art");
@@ -620,7 +620,7 @@ internal sealed class LauncherWindow : Form
         {
             // Clamped to 0–1; an unknown total switches to indeterminate. For example, 3 MiB of 12
             // MiB at 1,572,864 B/s gives 0.25 and "1.5 МБ/с · 25%".
-            fraction = total > 0 ? Math.Max(0, Math.Min(1, (double)count / (double)total)) : -1;
+            fraction = total > 0 ? Math.Max(0, Math.Min(1, (double)count / total)) : -1;
             metrics = (rate > 0 ? string.Format("{0:0.0} МБ/с   ·   ", rate / 1048576.0) : "")
                     + Math.Floor(fraction * 100.0) + "%";
             Invalidate(Box(52, 594, 504, 72));
@@ -779,8 +779,7 @@ internal sealed class LauncherWindow : Form
             {
                 // For a managed folder the prepared client is copied into the game folder, which
                 // then becomes the path passed to Play.
-                Action place = delegate { BaseInstaller.PlaceClient(release, gameFolder); };
-                await Task.Run(place);
+                await Task.Run(delegate { BaseInstaller.PlaceClient(release, gameFolder); });
                 release = gameFolder;
             }
             if (startGame) Launcher.Play(release, gameFolder);
